@@ -2,7 +2,8 @@
 // Compiled into the web project, it wins over the framework reference: every request under
 // "prefix/" goes to Mono's own WCF handler (System.ServiceModel.Channels.SvcHttpHandler) for the service type.
 // Its host leaves out of the WSDL the schema without a target namespace that Mono's exporter makes for a
-// DataSet, and the import of it: Mono's metadata page fails on them.
+// DataSet, and the import of it: Mono's metadata page fails on them. It also mends two more Mono faults:
+// a TransactionScope left behind by host.Open, and a plain FaultException that reaches the client as an internal error.
 using System.Collections;
 using System.Linq;
 using System.Reflection;
@@ -61,7 +62,31 @@ namespace System.ServiceModel.Activation
             {
                 ServiceHost host = new ServiceHost(Type.GetType(constructorString, true), baseAddresses);
                 foreach (ServiceEndpoint endpoint in host.Description.Endpoints) endpoint.Contract.Behaviors.Add(new Metadata());
+                // Mono's metadata listener leaves its TransactionScope on the thread that opens the host:
+                // later calls on that thread would run in it.
+                host.Opened += delegate
+                {
+                    System.Transactions.Transaction.Current = null;
+                    foreach (ChannelDispatcher dispatcher in host.ChannelDispatchers) dispatcher.ErrorHandlers.Add(new Faults());
+                };
                 return host;
+            }
+        }
+
+        /// <summary>
+        /// Mono answers a plain FaultException with an internal error; this sends its own reason, as .NET does.
+        /// </summary>
+        class Faults : IErrorHandler
+        {
+            public bool HandleError(Exception error)
+            {
+                return false;
+            }
+
+            public void ProvideFault(Exception error, Channels.MessageVersion version, ref Channels.Message fault)
+            {
+                if (error.GetType() == typeof(FaultException))
+                    fault = Channels.Message.CreateMessage(version, new FaultCode("Server"), error.Message, null);
             }
         }
 
