@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Text;
 using System.ServiceModel;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
@@ -14,7 +15,7 @@ namespace Service
     public class FileTranfer : IFileTransfer
     {
         // Parse the connection string.
-        private const string StorageConnString = "DefaultEndpointsProtocol=http;AccountName=examplestorage;AccountKey=<storage-account-key>";
+        private static readonly string StorageConnString = System.Configuration.ConfigurationManager.AppSettings["StorageConnString"];
 
         static CloudStorageAccount CreateStorageAccountFromConnectionString(string storageConnectionString)
         {
@@ -32,6 +33,25 @@ namespace Service
                 throw;
             }
             return storageAccount;
+        }
+
+        static CloudBlobContainer GetContainer()
+        {
+            CloudStorageAccount storageAccount = CreateStorageAccountFromConnectionString(StorageConnString);
+            CloudBlobContainer container = storageAccount.CreateCloudBlobClient().GetContainerReference("test");
+            container.CreateIfNotExists();
+            return container;
+        }
+
+        /// <summary>
+        /// 파일 복사 (IsOverWrite 가 false 이면 있는 파일은 그대로 두고 오류)
+        /// </summary>
+        static void Copy(CloudBlobContainer container, string SourceFileName, string TargetFileName, bool IsOverWrite)
+        {
+            MemoryStream stream = new MemoryStream();
+            container.GetBlockBlobReference(SourceFileName).DownloadToStream(stream);
+            stream.Position = 0;
+            container.GetBlockBlobReference(TargetFileName).UploadFromStream(stream, IsOverWrite ? null : AccessCondition.GenerateIfNotExistsCondition());
         }
 
  
@@ -134,6 +154,7 @@ namespace Service
         {
             try
             {
+                GetContainer().GetBlockBlobReference(DirectoryName + "/" + FileName).Delete();
             }
             catch (Exception ex)
             {
@@ -148,6 +169,8 @@ namespace Service
         {
             try
             {
+                CloudBlockBlob blob = GetContainer().GetBlockBlobReference(DirectoryName + "/" + FileName);
+                blob.UploadText(Contents, Encoding.UTF8, IsOverWrite ? null : AccessCondition.GenerateIfNotExistsCondition());
             }
             catch (Exception ex)
             {
@@ -162,7 +185,7 @@ namespace Service
         {
             try
             {
-                string result = "";
+                string result = GetContainer().GetBlockBlobReference(DirectoryName + "/" + FileName).DownloadText(Encoding.UTF8);
                 return result;
             }
             catch (Exception ex)
@@ -176,9 +199,25 @@ namespace Service
 
         public List<ServerDirectoryInfo> GetRemoteDirectoryInfo(string RemoteLocation)
         {
-            List<ServerDirectoryInfo> dirList = new List<ServerDirectoryInfo>();
+            try
+            {
+                List<ServerDirectoryInfo> dirList = new List<ServerDirectoryInfo>();
 
-             return dirList;
+                foreach (CloudBlobDirectory directory in GetContainer().ListBlobs(RemoteLocation + "/", false).OfType<CloudBlobDirectory>())
+                {
+                    string path = directory.Prefix.TrimEnd('/');
+                    dirList.Add(new ServerDirectoryInfo() { DirName = path.Substring(path.LastIndexOf('/') + 1), DirPathName = path });
+                }
+
+                return dirList;
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
         }
 
         public byte[] ReadFileByStream(string DirectoryName, string FileName)
@@ -186,7 +225,10 @@ namespace Service
             byte[] result = new byte[0];
             try
             {
-             }
+                MemoryStream stream = new MemoryStream();
+                GetContainer().GetBlockBlobReference(DirectoryName + "/" + FileName).DownloadToStream(stream);
+                result = stream.ToArray();
+            }
             catch (Exception ex)
             {
                 throw new FaultException(ex.Message);
@@ -199,30 +241,120 @@ namespace Service
 
         public void CreateFileByStream(string DirectoryName, string FileName, byte[] Contents, bool IsOverWrite)
         {
-         }
+            try
+            {
+                CloudBlockBlob blob = GetContainer().GetBlockBlobReference(DirectoryName + "/" + FileName);
+                blob.UploadFromByteArray(Contents, 0, Contents.Length, IsOverWrite ? null : AccessCondition.GenerateIfNotExistsCondition());
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void MoveFile(string SourceFileName, string TargetFileName, bool IsOverWrite)
         {
-         }
+            try
+            {
+                CloudBlobContainer container = GetContainer();
+                Copy(container, SourceFileName, TargetFileName, IsOverWrite);
+                container.GetBlockBlobReference(SourceFileName).Delete();
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void MoveFile(string SourceFileName, string TargetDirectory, string TargetFileName)
         {
-         }
+            try
+            {
+                MoveFile(SourceFileName, TargetDirectory + "/" + TargetFileName, true);
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void CopyFile(string SourceFileName, string TargetDirectory, string TargetFileName, bool IsOverWrite)
         {
-         }
+            try
+            {
+                Copy(GetContainer(), SourceFileName, TargetDirectory + "/" + TargetFileName, IsOverWrite);
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void CreateFolder(string ParentDirectoryName, string DirectoryName)
         {
-         }
+            try
+            {
+                // 빈 폴더도 목록에 나오도록 폴더 표시용 빈 파일을 만듭니다.
+                GetContainer().GetBlockBlobReference(ParentDirectoryName + "/" + DirectoryName + "/").UploadText("");
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void DeleteFolder(string DirectoryName)
         {
-         }
+            try
+            {
+                foreach (CloudBlob blob in GetContainer().ListBlobs(DirectoryName + "/", true).OfType<CloudBlob>())
+                {
+                    blob.Delete();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
 
         public void RenameFolder(string ParentDirectoryName, string OldDirectoryName, string NewDirectoryName)
         {
-         }
+            try
+            {
+                CloudBlobContainer container = GetContainer();
+                string oldPath = ParentDirectoryName + "/" + OldDirectoryName + "/";
+                foreach (CloudBlob blob in container.ListBlobs(oldPath, true).OfType<CloudBlob>())
+                {
+                    Copy(container, blob.Name, ParentDirectoryName + "/" + NewDirectoryName + "/" + blob.Name.Substring(oldPath.Length), true);
+                    blob.Delete();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
+        }
     }
 }
