@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Service;
 using Xunit;
 
@@ -11,14 +12,14 @@ public class StartTests
     public const string Host = "http://127.0.0.1:8080/";
 
     [Fact]
-    public void BothRoutesAnswerWithTheirServiceDescription()
+    public async Task BothRoutesAnswerWithTheirServiceDescription()
     {
         using (var http = new HttpClient())
         {
-            string files = http.GetStringAsync(Host + "FileTranfer?wsdl").Result;
+            string files = await http.GetStringAsync(Host + "FileTranfer?wsdl");
             Assert.Contains("UploadFile", files);
             Assert.Contains("RenameFolder", files);
-            string dz = http.GetStringAsync(Host + "DZService1?wsdl").Result;
+            string dz = await http.GetStringAsync(Host + "DZService1?wsdl");
             Assert.Contains("SelectDataCompression", dz);
             Assert.Contains("SaveDataOutTrace", dz);
         }
