@@ -22,13 +22,13 @@ record TdsType(byte Code, int Length, byte Precision = 0, byte Scale = 0)
 {
     public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     public static readonly TdsType Text = new(0xE7, 8000), BigInt = new(0x26, 8);
-    const byte NVarChar = 0xE7, IntN = 0x26, FloatN = 0x6D, BitN = 0x68;
+    const byte NVarChar = 0xE7, IntN = 0x26;
 
     public static TdsType Read(BinaryReader r)
     {
         byte code = r.ReadByte();
         if (code == NVarChar) { var t = new TdsType(code, r.ReadUInt16()); r.ReadBytes(5); return t; }
-        if (code is IntN or FloatN or BitN) return new TdsType(code, r.ReadByte());
+        if (code == IntN) return new TdsType(code, r.ReadByte());
         if (code is 0x6A or 0x6C) return new TdsType(code, r.ReadByte(), r.ReadByte(), r.ReadByte());
         throw new NotSupportedException($"TDS type 0x{code:X2}");
     }
@@ -37,7 +37,7 @@ record TdsType(byte Code, int Length, byte Precision = 0, byte Scale = 0)
     {
         w.Write(Code);
         if (Code == NVarChar) { w.Write((ushort)Length); w.Write(Collation); }
-        else if (Code is IntN or FloatN or BitN) w.Write((byte)Length);
+        else if (Code == IntN) w.Write((byte)Length);
         else { w.Write((byte)Length); w.Write(Precision); w.Write(Scale); }
     }
 
@@ -57,8 +57,6 @@ record TdsType(byte Code, int Length, byte Precision = 0, byte Scale = 0)
         }
         int len = r.ReadByte();
         if (len == 0) return null;
-        if (Code == FloatN) return len == 4 ? r.ReadSingle() : r.ReadDouble();
-        if (Code == BitN) return r.ReadByte() != 0;
         if (Code == IntN) return len == 1 ? r.ReadByte() : len == 2 ? r.ReadInt16() : len == 4 ? r.ReadInt32() : r.ReadInt64();
         bool positive = r.ReadByte() == 1;
         var digits = r.ReadBytes(len - 1).Concat(new byte[16]).ToArray();
@@ -77,14 +75,7 @@ record TdsType(byte Code, int Length, byte Precision = 0, byte Scale = 0)
         }
         if (value == null) { w.Write((byte)0); return; }
         w.Write((byte)Length);
-        if (Code == FloatN && Length == 4) w.Write(Convert.ToSingle(value));
-        else if (Code == FloatN) w.Write(Convert.ToDouble(value));
-        else if (Code == BitN) w.Write(Convert.ToBoolean(value));
-        else if (Code == IntN)
-        {
-            long n = Convert.ToInt64(value);
-            w.Write(BitConverter.GetBytes(n), 0, Length);
-        }
+        if (Code == IntN) w.Write(BitConverter.GetBytes(Convert.ToInt64(value)), 0, Length);
         else
         {
             decimal d = decimal.Round(Convert.ToDecimal(value), Scale) * (decimal)Math.Pow(10, Scale);
