@@ -21,8 +21,7 @@ wait_port() {
 start() {
     dotnet build src -nologo -v q
     dotnet build stubs/SqlServer -nologo -v q
-    pkill -f 'fastcgi-mono-server4|azurite-blob|SqlServer.dll' || true
-    [ -f "$RUN/nginx.pid" ] && nginx -p "$RUN/" -c "$ROOT/nginx.conf" -s quit 2>/dev/null || true
+    pkill -f 'fastcgi-mono-server4|azurite-blob|SqlServer.dll|nginx: master process nginx -p .*/\.run/' || true
     sleep 1
     mkdir -p "$RUN/tmp" "$RUN/azurite"
 
