@@ -10,7 +10,7 @@ using LANROREX.Business;
  
 namespace Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall  ,IncludeExceptionDetailInFaults=true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall  ,IncludeExceptionDetailInFaults=false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class DZService : LANROREX_Bcc_Service
     {

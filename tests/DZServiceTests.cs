@@ -147,6 +147,7 @@ public class DZServiceTests : IDisposable
         table.Rows[2]["이름"] = DBNull.Value;
         Assert.StartsWith("빈 값을", Assert.Throws<FaultException<UnexpectedServiceFault>>(() => service.SaveData("ins_customer", "del_customer", "upd_customer", Xml(table.DataSet))).Detail.ErrorMessage);
 
-        Assert.Equal("자료 저장간 오류가 발생했습니다![Execute]", Assert.ThrowsAny<FaultException>(() => service.Execute("no_such_procedure", "")).Message);
+        var error = Assert.ThrowsAny<FaultException>(() => service.Execute("no_such_procedure", ""));
+        Assert.IsNotType<FaultException<ExceptionDetail>>(error); // no server stack traces
     }
 }
