@@ -113,7 +113,7 @@ namespace Service
 
                     st.Seek(0, System.IO.SeekOrigin.Begin);
 
-                    return System.Convert.ToBase64String(st.GetBuffer(), Base64FormattingOptions.None);
+                    return System.Convert.ToBase64String(st.ToArray(), Base64FormattingOptions.None);
                 
                 }
                 finally
@@ -168,7 +168,7 @@ namespace Service
                     def.Close();
 
                     st.Seek(0, System.IO.SeekOrigin.Begin);
-                    return System.Convert.ToBase64String(st.GetBuffer(), Base64FormattingOptions.InsertLineBreaks);
+                    return System.Convert.ToBase64String(st.ToArray(), Base64FormattingOptions.InsertLineBreaks);
 
                 }
                 finally

@@ -27,7 +27,9 @@ public class DZServiceTests : IDisposable
     static DataSet Inflate(string compressed)
     {
         var dataset = new DataSet();
-        dataset.ReadXml(new DeflateStream(new MemoryStream(Convert.FromBase64String(compressed)), CompressionMode.Decompress));
+        byte[] payload = Convert.FromBase64String(compressed);
+        Assert.NotEqual(0, payload[payload.Length - 1]); // no unused buffer bytes after the deflate data
+        dataset.ReadXml(new DeflateStream(new MemoryStream(payload), CompressionMode.Decompress));
         return dataset;
     }
 
@@ -52,6 +54,7 @@ public class DZServiceTests : IDisposable
         Assert.Equal(2, table.Rows.Count);
         Assert.Equal("가나", table.Rows[0]["이름"]);
         Assert.Equal(100.50m, table.Rows[0]["금액"]);
+        Assert.Empty(Inflate(service.SelectDataCompression("raise_amount", "@지역/^없음")).Tables);
     }
 
     [Fact]
@@ -59,6 +62,7 @@ public class DZServiceTests : IDisposable
     {
         DataSet dataset = Inflate(service.SelectDataCompressionWithTableTrace("거래처", "sel_customer", "@지역/^부산", new TraceInfo()));
         Assert.Equal("마바", dataset.Tables["거래처"].Rows[0]["이름"]);
+        Assert.Empty(Inflate(service.SelectDataCompressionWithTableTrace("거래처", "raise_amount", "@지역/^없음", new TraceInfo())).Tables);
     }
 
     [Fact]
