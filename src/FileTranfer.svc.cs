@@ -109,11 +109,6 @@ namespace Service
                 string path = System.IO.Path.Combine(request.DirectoryName + "/", request.FileName);
                 CloudBlockBlob blob = container.GetBlockBlobReference(path);
 
-                if (blob.Exists())
-                {
-                    blob.Delete();
-                }
-
                 blob.UploadFromStream(request.FileByteStream);
             }
             catch (Exception ex)
