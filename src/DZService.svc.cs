@@ -4,7 +4,6 @@ using System.Text;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Data.SqlClient;
-using System.Transactions;
 using System.Data;
 using LANROREX.Business; 
  
@@ -242,8 +241,6 @@ namespace Service
         {
             try
             {
-                Transaction tran = Transaction.Current;
-
                 GARTAREX.Library.DatabaseProcess _db = new GARTAREX.Library.DatabaseProcess();
 
                 _db.SystemCode = this.ConnectionString;
@@ -323,8 +320,6 @@ namespace Service
         [OperationBehavior(TransactionScopeRequired = true)]
         public override int SaveDatas(SaveDataParameterType[] saveDataParameterType)
         {
-            Transaction tran = Transaction.Current;
-
             GARTAREX.Library.DatabaseProcess _db = new GARTAREX.Library.DatabaseProcess();
             _db.SystemCode = this.ConnectionString;
 
@@ -367,7 +362,6 @@ namespace Service
         [OperationBehavior(TransactionScopeRequired = true)]
         public override int Execute(string ExecuteSP, string parameter)
         {
-            Transaction tran = Transaction.Current;
             GARTAREX.Library.DatabaseProcess _db = new GARTAREX.Library.DatabaseProcess();
 
             _db.SystemCode = this.ConnectionString;
@@ -404,7 +398,6 @@ namespace Service
         [OperationBehavior(TransactionScopeRequired = true)]
         public override int ExecuteOut(string ExecuteSP, ref string parameter)
         {
-            Transaction tran = Transaction.Current;
             GARTAREX.Library.DatabaseProcess _db = new GARTAREX.Library.DatabaseProcess();
 
             _db.SystemCode = this.ConnectionString;
