@@ -66,11 +66,11 @@ namespace Service
                              return;
                          }
 
-                         strMessage.Append("\r\n" + ed.Message.ToString());
+                         strMessage.Append("\r\n" + ed.Message);
                      }
                      catch (Exception e) 
                      {
-                         strMessage.Append("\r\n" + e.Message.ToString());
+                         strMessage.Append("\r\n" + e.Message);
                      }                    
                  }
                  else 
